@@ -129,6 +129,7 @@ public partial class CurvedPolygon2D : Path2D
             _polygon = new Polygon2D();
             _polygon.Texture = Texture;
             _polygon.TextureScale = TextureScale.Inverse();
+            _polygon.TextureRotation = TextureRotation;
             _polygon.TextureFilter = TextureFilter;
             // The child draws with this node's material.
             _polygon.UseParentMaterial = true;

@@ -11,6 +11,7 @@ public partial class HTTP : Node
     public HttpRequest _register = new HttpRequest();
     private Timer _requestTimer = new Timer();
     public string Code = "";
+    [Export] public string Server = "https://game-server.example";
     private int _pktCount;
     private Node2D _player;
     private Area2D _nosignal;
@@ -47,14 +48,14 @@ public partial class HTTP : Node
                 if (_nosignal.OverlapsBody(_player))
                 {
                     /// Denies bagels
-                    uri = "https://game-server.example/bagel/take/" +
+                    uri = Server + "/bagel/take/" +
                     Code +
                     "/-1/-1";
                 }
                 else
                 {
                     /// Accepts bagels
-                    uri = "https://game-server.example/bagel/take/" +
+                    uri = Server + "/bagel/take/" +
                     Code +
                     "/" + (_player.Position.X / 100d) +
                     "/" +((_player.Position.Y + 10000d) / 100d);
@@ -84,7 +85,7 @@ public partial class HTTP : Node
     }
     public void Register()
     {
-        _register.Request("https://game-server.example/bagel/create");
+        _register.Request(Server + "/bagel/create");
     }
 	private void OnRequestCompletedPulse(long result, long responseCode, string[] headers, byte[] body)
 	{

@@ -8,7 +8,7 @@ public partial class CurvedPlatformIM : StaticBody2D
 	public override void _Ready()
 	{
 		// Read once, before moving, because a child Target moves with the platform.
-		dest = GetNode<Node2D>("Target").GlobalPosition;
+		dest = GetParent<Node2D>().ToLocal(GetNode<Node2D>("Target").GlobalPosition);
 
 		source = this.Position;
 

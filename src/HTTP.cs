@@ -1,4 +1,5 @@
 using Godot;
+using System.Globalization;
 using System.Text;
 
 /// <summary>
@@ -57,8 +58,8 @@ public partial class HTTP : Node
                     /// Accepts bagels
                     uri = Server + "/bagel/take/" +
                     Code +
-                    "/" + (_player.Position.X / 100d) +
-                    "/" +((_player.Position.Y + 10000d) / 100d);
+                    "/" + (_player.Position.X / 100d).ToString(CultureInfo.InvariantCulture) +
+                    "/" +((_player.Position.Y + 10000d) / 100d).ToString(CultureInfo.InvariantCulture);
                 }
 		        _pulse.Request(uri);
             }

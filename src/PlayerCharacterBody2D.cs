@@ -121,6 +121,7 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 		foreach (Node child in _ui.GetChildren())
 		{
 			_ui.RemoveChild(child);
+			child.QueueFree();
 		}
 
 		for (int i = 0; i < _maxLives; i++)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using Godot;
@@ -39,6 +40,8 @@ public class BagelTests
 	[Fact]
 	public void OrderedBagelsAreChargedDeliveredAndHeldWithoutSignal()
 	{
+		// The position polled must read the same under a culture that writes decimal commas.
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 		int port = Play.FreePort();
 		var server = new BagelServer(port);
 		var tree = Play.Start(Game.IngameScene, $"http://127.0.0.1:{port}");
@@ -46,6 +49,7 @@ public class BagelTests
 		var player = tree.Player();
 		var http = scene.GetNode<HTTP>("HTTP");
 		tree.Until(() => http.Code.Length == 4, live: true);
+		Walk(tree, "mv_r", x => x > 10);
 
 		Order(port, http.Code, 0);
 		tree.Until(() => player.Debt > 0, 120, live: true);

@@ -79,6 +79,7 @@ namespace Godot
 		internal virtual void Tick(double delta) {}
 
 		public Node GetParent() => parent;
+		public T GetParent<T>() where T : class => (T)(object)parent;
 		public SceneTree GetTree() => tree;
 		public Node[] GetChildren() => children.ToArray();
 

@@ -48,6 +48,7 @@ namespace Godot
 		public Vector2 Position { get; set; }
 		public Vector2 Scale { get; set; } = new(1, 1);
 		public Vector2 GlobalPosition => GetParent() is Node2D parent ? parent.GlobalPosition + Position : Position;
+		public Vector2 ToLocal(Vector2 globalPoint) => globalPoint - GlobalPosition;
 	}
 
 	public class Sprite2D : Node2D

@@ -37,25 +37,25 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 	private float StretchScale = 1;
 	private Timer FallStretchTimer;
 
-	private PackedScene _h;
-	private Texture2D _t2;
-	private Node2D _ui;
+	private PackedScene _heartScene;
+	private Texture2D _emptyHeartTexture;
+	private Node2D _hearts;
 
-	private System.Random R = new();
+	private System.Random _random = new();
 
 	private bool alreadyLanded = false;
 
 	private Timer _blinkTimer = new Timer();
 	private Sprite2D _eyes;
 
-	private bool leg = false;
-	private Sprite2D LL;
-	private Sprite2D LR;
+	private bool rightStep = false;
+	private Sprite2D _legLeft;
+	private Sprite2D _legRight;
 
-	private AudioStreamPlayer2D SS;
-	private AudioStreamPlayer2D SD;
-	private AudioStreamPlayer2D SH;
-	private AudioStreamPlayer2D SA;
+	private AudioStreamPlayer2D _stepSound;
+	private AudioStreamPlayer2D _dropSound;
+	private AudioStreamPlayer2D _hopSound;
+	private AudioStreamPlayer2D _screamSound;
 
 	public override void _Ready()
 	{
@@ -66,11 +66,11 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 		CoyoteTimerFall = GetNode<Timer>("CoyoteTimerFall");
 		CoyoteTimerJump = GetNode<Timer>("CoyoteTimerJump");
 		_unsafeArea = GetNode<Area2D>("../Unsafe");
-		_h = GD.Load<PackedScene>("res://src/heart.tscn");
-		_t2 = GD.Load<Texture2D>("res://assets/heart2.png");
-		_ui = GetParent().GetNode<CanvasLayer>("UI").GetNode<Node2D>("H");
-		LL = GetNode<Sprite2D>("LegL");
-		LR = GetNode<Sprite2D>("LegR");
+		_heartScene = GD.Load<PackedScene>("res://src/heart.tscn");
+		_emptyHeartTexture = GD.Load<Texture2D>("res://assets/heart2.png");
+		_hearts = GetParent().GetNode<CanvasLayer>("UI").GetNode<Node2D>("H");
+		_legLeft = GetNode<Sprite2D>("LegL");
+		_legRight = GetNode<Sprite2D>("LegR");
 		_eyes = GetNode<Sprite2D>("Eyes");
 
 		AddChild(_blinkTimer);
@@ -80,17 +80,17 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 		{
 			// Fires every half second; roughly one tick in three flattens the eyes, and _Process
 			// lerps them back toward 0.2 height.
-			if (R.NextInt64() % 3 == 0)
+			if (_random.NextInt64() % 3 == 0)
 			{
 				_eyes.Scale = new Vector2(_eyes.Scale.X, 0);
 			}
 		};
 		_blinkTimer.Start();
 
-		SS = GetNode<AudioStreamPlayer2D>("Step");
-		SD = GetNode<AudioStreamPlayer2D>("Drop");
-		SH = GetNode<AudioStreamPlayer2D>("Hop");
-		SA = GetNode<AudioStreamPlayer2D>("Aaa");
+		_stepSound = GetNode<AudioStreamPlayer2D>("Step");
+		_dropSound = GetNode<AudioStreamPlayer2D>("Drop");
+		_hopSound = GetNode<AudioStreamPlayer2D>("Hop");
+		_screamSound = GetNode<AudioStreamPlayer2D>("Aaa");
 
 		// Reaching the end area sets _dead, so the next released "ok" input returns to the main
 		// menu.
@@ -99,15 +99,15 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 			if (body == this)
 			{
 				_dead = true;
-				var G = GetParent().GetNode("PauseMenu").GetNode<Control>("EndcardGG");
+				var endcard = GetParent().GetNode("PauseMenu").GetNode<Control>("EndcardGG");
 				// The label text holds placeholders: "$" becomes the debt, "^" whole minutes and
 				// "#" rounded seconds. With _time = 125.6, that gives 2 and 6.
-				G.GetNode<RichTextLabel>("RichTextLabel").Text =
-					G.GetNode<RichTextLabel>("RichTextLabel").Text
+				endcard.GetNode<RichTextLabel>("RichTextLabel").Text =
+					endcard.GetNode<RichTextLabel>("RichTextLabel").Text
 						.Replace("$", Debt.ToString("0.00"))
 						.Replace("^", ((int)Math.Floor(_time / 60)).ToString())
 						.Replace("#", ((int)Math.Round(_time % 60)).ToString());
-				G.Show();
+				endcard.Show();
 			}
 		};
 
@@ -118,24 +118,24 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 	{
 		// Rebuilds every heart from scratch, so this can run again after each life change without
 		// leaving duplicates behind.
-		foreach (Node child in _ui.GetChildren())
+		foreach (Node child in _hearts.GetChildren())
 		{
-			_ui.RemoveChild(child);
+			_hearts.RemoveChild(child);
 			child.QueueFree();
 		}
 
 		for (int i = 0; i < _maxLives; i++)
 		{
-			var node = _h.Instantiate<Sprite2D>();
+			var node = _heartScene.Instantiate<Sprite2D>();
 			// Hearts past the current life count use the second texture. With _lives = 4 and
 			// _maxLives = 5, only the last heart changes.
 			if (i >= _lives)
 			{
-				node.Texture = _t2;	
+				node.Texture = _emptyHeartTexture;	
 			}
 			// Hearts are spaced 55 pixels apart starting at x = 30: 30, 85, 140 and so on.
 			node.Position = new Vector2(55 * i + 30, 30);
-			_ui.AddChild(node);
+			_hearts.AddChild(node);
 		}
     }
 
@@ -153,28 +153,28 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 		{
 			if (Input.IsActionPressed("mv_l") || Input.IsActionPressed("mv_r"))
 			{
-				if (!leg)
+				if (!rightStep)
 				{
-					LL.Position = LL.Position.Lerp(new Vector2(LL.Position.X, 22), d * 30);
-					LR.Position = LR.Position.Lerp(new Vector2(LR.Position.X, 25), d * 30);
-					// A step sound plays each time the stepping leg is lowered to y = 22, then the
+					_legLeft.Position = _legLeft.Position.Lerp(new Vector2(_legLeft.Position.X, 22), d * 30);
+					_legRight.Position = _legRight.Position.Lerp(new Vector2(_legRight.Position.X, 25), d * 30);
+					// A step sound plays each time the stepping leg is lifted to y = 22, then the
 					// legs swap roles.
-					if (LL.Position.Y - 22 < 0.01f)
+					if (_legLeft.Position.Y - 22 < 0.01f)
 					{
-						leg = true;
-						SS.PitchScale = ((float)R.NextDouble() - 0.5f) / 1 + 1;
-						SS.Play();
+						rightStep = true;
+						_stepSound.PitchScale = ((float)_random.NextDouble() - 0.5f) / 1 + 1;
+						_stepSound.Play();
 					}
 				}
 				else
 				{
-					LL.Position = LL.Position.Lerp(new Vector2(LL.Position.X, 25), d * 30);
-					LR.Position = LR.Position.Lerp(new Vector2(LR.Position.X, 22), d * 30);
-					if (LR.Position.Y - 22 < 0.01f)
+					_legLeft.Position = _legLeft.Position.Lerp(new Vector2(_legLeft.Position.X, 25), d * 30);
+					_legRight.Position = _legRight.Position.Lerp(new Vector2(_legRight.Position.X, 22), d * 30);
+					if (_legRight.Position.Y - 22 < 0.01f)
 					{
-						leg = false;
-						SS.PitchScale = ((float)R.NextDouble() - 0.5f) / 1 + 1;
-						SS.Play();
+						rightStep = false;
+						_stepSound.PitchScale = ((float)_random.NextDouble() - 0.5f) / 1 + 1;
+						_stepSound.Play();
 					}
 				}
                 // Returning here skips the code below, which moves both legs back to the resting
@@ -182,8 +182,8 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
                 return;
 			}
 		}
-		LL.Position = LL.Position.Lerp(new Vector2(LL.Position.X, 25), d * 30);
-		LR.Position = LR.Position.Lerp(new Vector2(LR.Position.X, 25), d * 30);
+		_legLeft.Position = _legLeft.Position.Lerp(new Vector2(_legLeft.Position.X, 25), d * 30);
+		_legRight.Position = _legRight.Position.Lerp(new Vector2(_legRight.Position.X, 25), d * 30);
     }
 
 	public void _OnDeathBodyEntered()
@@ -221,9 +221,9 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 			// floor frame.
 			if (!alreadyLanded)
 			{
-				SD.PitchScale = 1 - (float)R.NextDouble() / 2;
-				SD.VolumeDb = -Scale.X * 10;
-				SD.Play();
+				_dropSound.PitchScale = 1 - (float)_random.NextDouble() / 2;
+				_dropSound.VolumeDb = -Scale.X * 10;
+				_dropSound.Play();
 			}
 			alreadyLanded = true;
 		}
@@ -273,8 +273,8 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 			_notHoldingCheck = false;
 			velocity.Y = JumpVelocity;
 			_jumpCount++;
-			SH.PitchScale = ((float)R.NextDouble() - 0.5f) / 1 + 1;
-			SH.Play();
+			_hopSound.PitchScale = ((float)_random.NextDouble() - 0.5f) / 1 + 1;
+			_hopSound.Play();
 		}
 
 		var direction = Input.GetAxis("mv_l", "mv_r");
@@ -347,16 +347,16 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 			if (StretchScale > 0.25)
 			{
                 Scale = new Vector2(StretchScale, Scale.Y);
-                if (Scale.X < 0.88 && !SA.Playing)
+                if (Scale.X < 0.88 && !_screamSound.Playing)
                 {
-                    SA.Play();
+                    _screamSound.Play();
                 }
             }
 			FallStretchTimer.Start();
 		}
 		else
 		{
-			SA.Stop();
+			_screamSound.Stop();
             if (Scale.X < 1)
 			{
 				// t goes from 0 to 1 as the timer runs down, easing the width back from

@@ -13,10 +13,10 @@ public partial class HTTP : Node
     private Timer _requestTimer = new Timer();
     public string Code = "";
     [Export] public string Server = "https://game-server.example";
-    private int _pktCount;
+    private int _failedPolls;
     private Node2D _player;
     private Area2D _nosignal;
-    private AudioStreamPlayer _m2;
+    private AudioStreamPlayer _music;
     Timer _retryTimer = new Timer();
     Lagrange _lagrange;
     /// <summary>
@@ -38,7 +38,7 @@ public partial class HTTP : Node
         _retryTimer.WaitTime = 5;
         _retryTimer.OneShot = true;
         _retryTimer.Timeout += Register;
-        _m2 = 
+        _music = 
             GetParent().GetNode<AudioStreamPlayer>("M2");
         // Polls every half second, but only after a four-character session code has been stored.
         _requestTimer.Timeout += () => {
@@ -77,11 +77,11 @@ public partial class HTTP : Node
         {
             // The music fades toward -80 dB in the zone and recovers toward -20 dB outside it;
             // both fades depend on frame time.
-            _m2.VolumeDb = Mathf.Lerp(_m2.VolumeDb, -80, (float)delta / 3);
+            _music.VolumeDb = Mathf.Lerp(_music.VolumeDb, -80, (float)delta / 3);
         }
         else
         {
-            _m2.VolumeDb = Mathf.Lerp(_m2.VolumeDb, -20, (float)delta / 1.25f);
+            _music.VolumeDb = Mathf.Lerp(_music.VolumeDb, -20, (float)delta / 1.25f);
         }
     }
     public void Register()
@@ -95,7 +95,7 @@ public partial class HTTP : Node
 		{
 			// A good parse resets the failure count, so only five bad replies in a row start the
 			// retry timer.
-			_pktCount = 0;
+			_failedPolls = 0;
             var dict = json.Data;
             foreach (var bagelVar in dict.AsGodotArray())
             {
@@ -111,10 +111,10 @@ public partial class HTTP : Node
 		}
         else
         {
-            _pktCount++;
+            _failedPolls++;
             // The check is for equality, so the retry starts once at the fifth failure and not
             // again until a success resets the count.
-            if (_pktCount == 5)
+            if (_failedPolls == 5)
             {
                 /// Launch a retry timer
                 _retryTimer.Start();
@@ -131,7 +131,7 @@ public partial class HTTP : Node
             Code = response;
             GD.Print(Code);
             GetParent().GetNode("UI").GetNode<RichTextLabel>("TheCode").Text = response;
-            _pktCount = 0;
+            _failedPolls = 0;
         }
         else
         {

@@ -2,26 +2,26 @@ using Godot;
 
 public partial class Ingame : Node2D
 {
-	private Control _cv;
-	private Timer ttt = new Timer();
+	private Control _pauseMenu;
+	private Timer _endcardTimer = new Timer();
 	public override void _Ready()
 	{
-		_cv = GetNode<Control>("PauseMenu/PauseMenu");
-		AddChild(ttt);
-		ttt.WaitTime = 2;
-		ttt.OneShot = true;
+		_pauseMenu = GetNode<Control>("PauseMenu/PauseMenu");
+		AddChild(_endcardTimer);
+		_endcardTimer.WaitTime = 2;
+		_endcardTimer.OneShot = true;
 		GD.Print(GetNode("PauseMenu").GetNode<Godot.Control>("EndcardGG3"));
 		// The endcard stays visible for two seconds after the scene loads and is then hidden.
-		ttt.Timeout += () => {
+		_endcardTimer.Timeout += () => {
 			GetNode("PauseMenu").GetNode<Godot.Control>("EndcardGG3").Hide();
 		};
-		ttt.Start();
+		_endcardTimer.Start();
 	}
 	public override void _Input(InputEvent ev)
 	{
 		if (ev.IsActionReleased("pause"))
 		{
-			_cv.Show();
+			_pauseMenu.Show();
 			// Pausing the tree stops paused-mode nodes, so the menu itself must keep processing to
 			// unpause.
 			GetTree().Paused = true;

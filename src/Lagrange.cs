@@ -4,20 +4,20 @@ using System.Collections.Generic;
 public partial class Lagrange : Node2D
 {
     private PlayerCharacterBody2D _player;
-    private Queue<Target> q;
+    private Queue<Target> _targets;
 
     /// <summary>
-    /// One queued delivery: t picks the cargo scene and price (0 or 1), p is the drop spot in
+    /// One queued delivery: Type picks the cargo scene and price (0 or 1), Spot is the drop spot in
     /// parent space.
     /// </summary>
     private struct Target
     {
-        public int t;
-        public Vector2 p;
-        public Target(int tt, float xx, float yy)
+        public int Type;
+        public Vector2 Spot;
+        public Target(int type, float x, float y)
         {
-            t = tt;
-            p = new Vector2(xx, yy);
+            Type = type;
+            Spot = new Vector2(x, y);
         }
     }
     private Node2D cargo;
@@ -25,19 +25,19 @@ public partial class Lagrange : Node2D
     public override void _Ready()
     {
         _player = GetParent().GetNode<PlayerCharacterBody2D>("Player");
-        q = new Queue<Target>();
+        _targets = new Queue<Target>();
     }
 
     public override void _Process(double dd)
     {
         float delta = (float)dd;
-        if (q.TryPeek(out Target target))
+        if (_targets.TryPeek(out Target target))
         {
             // A cargo is built once per queue head and reused every frame until that target is
             // dequeued.
             if(cargo == null)
             {
-                if(target.t == 0)
+                if(target.Type == 0)
                 {
                     cargo = GD.Load<PackedScene>("res://src/B1.tscn").Instantiate<Node2D>();
                 } else
@@ -50,16 +50,16 @@ public partial class Lagrange : Node2D
             }
             // Lerp by delta each frame closes the gap exponentially, so the craft slows near the
             // spot and relies on the 10-unit threshold to finish.
-            Position = Position.Lerp(target.p, delta * 1);
+            Position = Position.Lerp(target.Spot, delta * 1);
 
             // If the cargo was freed elsewhere, the target is dropped instead of flying on with
             // nothing to deliver.
-            if ((Position - target.p).Length() < 10 || !IsInstanceValid(cargo))
+            if ((Position - target.Spot).Length() < 10 || !IsInstanceValid(cargo))
             {
-                q.Dequeue();
+                _targets.Dequeue();
                 if(IsInstanceValid(cargo))
                 {
-                    if(target.t == 0)
+                    if(target.Type == 0)
                     {
                         ((RigidBody2D)cargo).Freeze = false;
                     }
@@ -85,7 +85,7 @@ public partial class Lagrange : Node2D
     /// </summary>
     public void Bagel(int type, float x, float y)
     {
-        q.Enqueue(new Target(type,x,y));
+        _targets.Enqueue(new Target(type,x,y));
         GD.Print(type);
         if (type == 0)
             _player.Debt += 4.99f;

@@ -14,18 +14,18 @@ public static class Context
 	{
 		s_data = new IngameData();
 		// Keeps an existing emitter, so earlier connections survive a restart.
-		RecreateEmitter();
+		EnsureEmitter();
 	}
 
 	public static Error Connect(StringName signal, Callable callable, uint flags = 0)
 	{
 		// The emitter is created on the first connect.
-		RecreateEmitter();
+		EnsureEmitter();
 		
 		return s_emitter.Connect(signal, callable, flags);
 	}
 
-	private static void RecreateEmitter()
+	private static void EnsureEmitter()
 	{
 		if (s_emitter == null)
 		{

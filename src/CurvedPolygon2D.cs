@@ -61,30 +61,30 @@ public partial class CurvedPolygon2D : Path2D
             }
         }
     }
-    private Vector2 _scale = new Vector2(1.0f, 1.0f);
+    private Vector2 _textureScale = new Vector2(1.0f, 1.0f);
     [Export(PropertyHint.Link)]
     private Vector2 TextureScale
     {
-        get => _scale;
+        get => _textureScale;
         set 
         {
             // Polygon2D scales texture coordinates, so the visible scale is the inverse: an
             // exported (2, 2) becomes (0.5, 0.5) and the texture looks twice as large.
-            _scale = value;
+            _textureScale = value;
             if (Engine.IsEditorHint() && Polygon != null)
             {
-                Polygon.TextureScale = _scale.Inverse();
+                Polygon.TextureScale = _textureScale.Inverse();
             }
         }
     }
-    private float _rotation;
+    private float _textureRotation;
     [Export(PropertyHint.Range, "-360.0,360.0,0.1,or_less,or_greater,radians")]
     private float TextureRotation
     {
-        get => _rotation;
+        get => _textureRotation;
         set
         {
-            _rotation = value;
+            _textureRotation = value;
 
             if (Engine.IsEditorHint() && Polygon != null)
             {

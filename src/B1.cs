@@ -7,10 +7,8 @@ public partial class B1 : RigidBody2D
 	{
 		GetNode<Area2D>("A").BodyEntered += (body) =>
 		{
-			if (body is PlayerCharacterBody2D)
+			if (body is PlayerCharacterBody2D player)
 			{
-				var player = (PlayerCharacterBody2D)body;
-
 				// Raises both values by one, then frees the pickup so it applies once.
 				player._lives += 1;
 				player._maxLives += 1;

@@ -10,7 +10,7 @@ public partial class CurvedPlatformIM : StaticBody2D
 		// Read once, before moving, because a child Target moves with the platform.
 		dest = GetParent<Node2D>().ToLocal(GetNode<Node2D>("Target").GlobalPosition);
 
-		source = this.Position;
+		source = Position;
 
 		GD.Print(source);
 		GD.Print(dest);

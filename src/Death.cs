@@ -15,9 +15,9 @@ public partial class Death : Area2D
 	private void OnBodyEntered(Node2D body)
 	{
 		// Only the player is reset; any other body entering is ignored.
-		if (body is PlayerCharacterBody2D)
+		if (body is PlayerCharacterBody2D player)
 		{
-			((PlayerCharacterBody2D)body).Reset();
+			player.Reset();
 		}
 	}
 }

@@ -48,14 +48,14 @@ public partial class HTTP : Node
                 // Inside the no-signal zone the poll sends -1/-1 instead of the player's position.
                 if (_nosignal.OverlapsBody(_player))
                 {
-                    /// Denies bagels
+                    // Denies bagels
                     uri = Server + "/bagel/take/" +
                     Code +
                     "/-1/-1";
                 }
                 else
                 {
-                    /// Accepts bagels
+                    // Accepts bagels
                     uri = Server + "/bagel/take/" +
                     Code +
                     "/" + (_player.Position.X / 100d).ToString(CultureInfo.InvariantCulture) +
@@ -96,8 +96,7 @@ public partial class HTTP : Node
 			// A good parse resets the failure count, so only five bad replies in a row start the
 			// retry timer.
 			_failedPolls = 0;
-            var dict = json.Data;
-            foreach (var bagelVar in dict.AsGodotArray())
+            foreach (var bagelVar in json.Data.AsGodotArray())
             {
                 Godot.Collections.Dictionary bagel = bagelVar.AsGodotDictionary();
                 bagel.TryGetValue("type", out Variant type);
@@ -116,7 +115,7 @@ public partial class HTTP : Node
             // again until a success resets the count.
             if (_failedPolls == 5)
             {
-                /// Launch a retry timer
+                // Launch a retry timer
                 _retryTimer.Start();
             }
         }

@@ -10,10 +10,10 @@ public partial class Ingame : Node2D
 		AddChild(_endcardTimer);
 		_endcardTimer.WaitTime = 2;
 		_endcardTimer.OneShot = true;
-		GD.Print(GetNode("PauseMenu").GetNode<Godot.Control>("EndcardGG3"));
+		GD.Print(GetNode("PauseMenu").GetNode<Control>("EndcardGG3"));
 		// The endcard stays visible for two seconds after the scene loads and is then hidden.
 		_endcardTimer.Timeout += () => {
-			GetNode("PauseMenu").GetNode<Godot.Control>("EndcardGG3").Hide();
+			GetNode("PauseMenu").GetNode<Control>("EndcardGG3").Hide();
 		};
 		_endcardTimer.Start();
 	}

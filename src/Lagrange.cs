@@ -50,7 +50,7 @@ public partial class Lagrange : Node2D
             }
             // Lerp by delta each frame closes the gap exponentially, so the craft slows near the
             // spot and relies on the 10-unit threshold to finish.
-            Position = Position.Lerp(target.Spot, delta * 1);
+            Position = Position.Lerp(target.Spot, delta);
 
             // If the cargo was freed elsewhere, the target is dropped instead of flying on with
             // nothing to deliver.

@@ -21,7 +21,7 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 	private bool _dead = false;
 
 	public const float JumpVelocity = -300.0f;
-	private int _jumpCount = 3;
+	private int _jumpCount = _maxJumpCount;
 	private const int _maxJumpCount = 3;
 
 	private float _gravity = (float)ProjectSettings.GetSetting("physics/2d/default_gravity");
@@ -162,7 +162,7 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 					if (_legLeft.Position.Y - 22 < 0.01f)
 					{
 						rightStep = true;
-						_stepSound.PitchScale = ((float)_random.NextDouble() - 0.5f) / 1 + 1;
+						_stepSound.PitchScale = (float)_random.NextDouble() - 0.5f + 1;
 						_stepSound.Play();
 					}
 				}
@@ -173,7 +173,7 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 					if (_legRight.Position.Y - 22 < 0.01f)
 					{
 						rightStep = false;
-						_stepSound.PitchScale = ((float)_random.NextDouble() - 0.5f) / 1 + 1;
+						_stepSound.PitchScale = (float)_random.NextDouble() - 0.5f + 1;
 						_stepSound.Play();
 					}
 				}
@@ -273,7 +273,7 @@ public partial class PlayerCharacterBody2D : CharacterBody2D
 			_notHoldingCheck = false;
 			velocity.Y = JumpVelocity;
 			_jumpCount++;
-			_hopSound.PitchScale = ((float)_random.NextDouble() - 0.5f) / 1 + 1;
+			_hopSound.PitchScale = (float)_random.NextDouble() - 0.5f + 1;
 			_hopSound.Play();
 		}
 
